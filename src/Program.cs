@@ -30,7 +30,7 @@ namespace Cynono.KannadaWordAddin.Setup
                     bool removed = !Installer.HasMachineEntries() || Installer.RemoveMachineEntriesElevated();
                     MessageBox.Show(removed
                         ? "The Cynono Kannada Converter is removed."
-                        : "The Cynono Kannada Converter is removed for you, but it is still registered for every user of this PC: administrator rights were refused.",
+                        : "The Cynono Kannada Converter is removed for you, but it is still registered for every user of this PC.",
                         Title);
                     return 0;
                 default:
@@ -49,7 +49,7 @@ namespace Cynono.KannadaWordAddin.Setup
                     // registration is renewed so that it points at the DLL just installed.
                     if (Installer.HasMachineEntries() && !Installer.RegisterMachineElevated())
                     {
-                        message += "\n\nIt is also registered for every user of this PC, and that registration could not be renewed: administrator rights were refused or RegAsm failed.";
+                        message += "\n\nIt is also registered for every user of this PC, and that registration could not be renewed.";
                     }
                     MessageBox.Show(message, Title);
                     return 0;
