@@ -240,9 +240,14 @@ namespace Cynono.KannadaWordAddin.Setup
                 info.CreateNoWindow = true;
                 using (Process process = Process.Start(info))
                 {
-                    // Waits at most 60 seconds per RegAsm.
-                    process.WaitForExit(60000);
-                    if (process.ExitCode != 0) failures++;
+                    // Waits at most 60 seconds per RegAsm; one still running then is stopped and
+                    // counted as a failure.
+                    if (!process.WaitForExit(60000))
+                    {
+                        process.Kill();
+                        failures++;
+                    }
+                    else if (process.ExitCode != 0) failures++;
                 }
             }
             if (unregister) RemoveMachineEntries();

@@ -156,5 +156,39 @@ namespace Cynono.KannadaWordAddin.Tests
             Assert.False(Installer.HasMachineEntries());
             Assert.Null(Registry.LocalMachine.OpenSubKey(@"Software\Classes\" + ProgId));
         }
+
+        [Fact]
+        public void ARegAsmStillRunningAfterAMinuteIsStoppedAndCountedAsFailed()
+        {
+            // Mono has no Windows folder, so the setup looks for RegAsm under its working folder:
+            // File.Exists and Mono's start read the backslashes as part of a name, and Mono then
+            // runs the file that they name as folders: that one is the RegAsm.
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string regasm = Path.Combine(folder, "Microsoft.NET", "Framework", "v4.0.30319", "RegAsm.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(regasm));
+            File.WriteAllText(regasm, "#!/bin/sh\necho $$ > regasm.pid\nexec sleep 120\n");
+            string named = Path.Combine(folder, @"Microsoft.NET\Framework\v4.0.30319\RegAsm.exe");
+            File.WriteAllText(named, "");
+            Process.Start("chmod", "+x \"" + regasm + "\" \"" + named + "\"").WaitForExit();
+            try
+            {
+                ProcessStartInfo info = new ProcessStartInfo(typeof(Installer).Assembly.Location, "/registermachine");
+                info.UseShellExecute = false;
+                info.WorkingDirectory = folder;
+                info.RedirectStandardError = true;
+                using (Process process = Process.Start(info))
+                {
+                    Assert.Equal("", process.StandardError.ReadToEnd());
+                    process.WaitForExit();
+                    Assert.Equal(1, process.ExitCode);
+                }
+                int pid = int.Parse(File.ReadAllText(Path.Combine(folder, "regasm.pid")));
+                Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }
