@@ -285,21 +285,21 @@ namespace Cynono.KannadaWordAddin.Setup
         public static string Check()
         {
             StringBuilder report = new StringBuilder();
-            Action<string> Net = delegate(string x) { report.AppendLine(x); };
-            Net("Cynono Kannada Word Add-in check, setup " + FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion + ", " + DateTime.Now);
-            Net("Windows " + Environment.OSVersion.Version + (Environment.Is64BitOperatingSystem ? " 64-bit" : " 32-bit") + ", this check runs " + (IntPtr.Size * 8) + "-bit, .NET " + Environment.Version);
+            Action<string> AddLine = delegate(string line) { report.AppendLine(line); };
+            AddLine("Cynono Kannada Word Add-in check, setup " + FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion + ", " + DateTime.Now);
+            AddLine("Windows " + Environment.OSVersion.Version + (Environment.Is64BitOperatingSystem ? " 64-bit" : " 32-bit") + ", this check runs " + (IntPtr.Size * 8) + "-bit, .NET " + Environment.Version);
             try
             {
                 // The 64-bit view is opened explicitly so the Click-to-Run key is found even when
                 // this check runs as 32-bit. On 32-bit Windows this view is the only one.
                 using (RegistryKey keyClicktoRun = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\Office\ClickToRun\Configuration"))
                 {
-                    Net("Office Click-to-Run platform: " + (keyClicktoRun != null ? keyClicktoRun.GetValue("Platform") + ", version " + keyClicktoRun.GetValue("VersionToReport") : "(not Click-to-Run)"));
+                    AddLine("Office Click-to-Run platform: " + (keyClicktoRun != null ? keyClicktoRun.GetValue("Platform") + ", version " + keyClicktoRun.GetValue("VersionToReport") : "(not Click-to-Run)"));
                 }
             }
-            catch (Exception e) { Net("Office platform: " + e.Message); }
+            catch (Exception e) { AddLine("Office platform: " + e.Message); }
             string dll = Path.Combine(Dir, DllName);
-            Net("DLL: " + dll + (File.Exists(dll) ? "  (present, " + FileVersionInfo.GetVersionInfo(dll).FileVersion + ")" : "  (MISSING)"));
+            AddLine("DLL: " + dll + (File.Exists(dll) ? "  (present, " + FileVersionInfo.GetVersionInfo(dll).FileVersion + ")" : "  (MISSING)"));
             // Each view has its own try, so an error in one still lets the other be reported.
             foreach (RegistryView view in new[] { RegistryView.Registry32, RegistryView.Registry64 })
             {
@@ -308,27 +308,27 @@ namespace Cynono.KannadaWordAddin.Setup
                     using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, view))
                     using (RegistryKey key = root.OpenSubKey(@"Software\Classes\CLSID\" + Clsid + @"\InprocServer32"))
                     {
-                        Net("HKCU CLSID (" + view + "): " + (key != null ? key.GetValue("") + " | " + key.GetValue("Assembly") + " | " + key.GetValue("CodeBase") : "missing"));
+                        AddLine("HKCU CLSID (" + view + "): " + (key != null ? key.GetValue("") + " | " + key.GetValue("Assembly") + " | " + key.GetValue("CodeBase") : "missing"));
                     }
                     using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
                     using (RegistryKey key = root.OpenSubKey(@"Software\Classes\CLSID\" + Clsid + @"\InprocServer32"))
                     {
-                        Net("HKLM CLSID (" + view + "): " + (key != null ? key.GetValue("") + " | " + key.GetValue("Assembly") + " | " + key.GetValue("CodeBase") : "none"));
+                        AddLine("HKLM CLSID (" + view + "): " + (key != null ? key.GetValue("") + " | " + key.GetValue("Assembly") + " | " + key.GetValue("CodeBase") : "none"));
                     }
                 }
-                catch (Exception e) { Net("registry " + view + ": " + e.Message); }
+                catch (Exception e) { AddLine("registry " + view + ": " + e.Message); }
             }
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\Cynono.KannadaWordAddin\CLSID"))
             {
-                Net("ProgId -> " + (key != null ? key.GetValue("") : "missing"));
+                AddLine("ProgId -> " + (key != null ? key.GetValue("") : "missing"));
             }
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Word\Addins\" + ProgId))
             {
-                Net("Word Addins key: " + (key != null ? "LoadBehavior=" + key.GetValue("LoadBehavior") : "missing"));
+                AddLine("Word Addins key: " + (key != null ? "LoadBehavior=" + key.GetValue("LoadBehavior") : "missing"));
             }
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\Word\Addins\" + ProgId))
             {
-                if (key != null) Net("HKLM Word Addins key exists: LoadBehavior=" + key.GetValue("LoadBehavior"));
+                if (key != null) AddLine("HKLM Word Addins key exists: LoadBehavior=" + key.GetValue("LoadBehavior"));
             }
             foreach (string branch in new[] { "DisabledItems", "CrashingAddinList" })
             {
@@ -342,7 +342,7 @@ namespace Cynono.KannadaWordAddin.Setup
                         string text = value is byte[] ? System.Text.Encoding.Unicode.GetString((byte[])value) : Convert.ToString(value);
                         if (text.IndexOf("cynono", StringComparison.OrdinalIgnoreCase) >= 0 || valueName.IndexOf("cynono", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            Net("Word has it in Resiliency\\" + branch + " (" + valueName + ")");
+                            AddLine("Word has it in Resiliency\\" + branch + " (" + valueName + ")");
                         }
                     }
                 }
@@ -354,7 +354,7 @@ namespace Cynono.KannadaWordAddin.Setup
                 // this process's bitness.
                 Type type = Type.GetTypeFromProgID(ProgId, true);
                 object instance = Activator.CreateInstance(type);
-                Net("Created through COM: " + instance.GetType().FullName + " from " + instance.GetType().Assembly.Location);
+                AddLine("Created through COM: " + instance.GetType().FullName + " from " + instance.GetType().Assembly.Location);
                 IntPtr unknown = Marshal.GetIUnknownForObject(instance);
                 foreach (string[] probe in new[] {
                     new[] { "IDTExtensibility2", "B65AD801-ABAF-11D0-BB8B-00A0C90F2744" },
@@ -367,7 +367,7 @@ namespace Cynono.KannadaWordAddin.Setup
                     // 0 means the interface is supported. Each success adds a reference, which is
                     // released right after.
                     int hr = Marshal.QueryInterface(unknown, ref iid, out ignored);
-                    Net("  " + probe[0] + ": " + (hr == 0 ? "OK" : "FAILED 0x" + hr.ToString("X8")));
+                    AddLine("  " + probe[0] + ": " + (hr == 0 ? "OK" : "FAILED 0x" + hr.ToString("X8")));
                     if (hr == 0) Marshal.Release(ignored);
                 }
                 // Releases the reference taken by GetIUnknownForObject.
@@ -376,31 +376,31 @@ namespace Cynono.KannadaWordAddin.Setup
                 string ribbonXml = (string)instance.GetType().GetMethod("GetCustomUI").Invoke(instance, new object[] { "Microsoft.Word.Document" });
                 System.Xml.XmlDocument ignoredXml = new System.Xml.XmlDocument();
                 ignoredXml.LoadXml(ribbonXml);
-                Net("  ribbon XML: OK (" + ribbonXml.Length + " chars)");
+                AddLine("  ribbon XML: OK (" + ribbonXml.Length + " chars)");
                 try
                 {
                     Type engine = instance.GetType().Assembly.GetType("Cynono.Kannada.Engine");
                     // Exceptions from a reflected call arrive wrapped, so the handler below walks
                     // to the innermost one.
                     object result = engine.GetMethod("ToAscii").Invoke(null, new object[] { "ಶ್ರೀ", null });
-                    Net("  engine: OK (" + result.GetType().GetField("Text").GetValue(result) + ")");
+                    AddLine("  engine: OK (" + result.GetType().GetField("Text").GetValue(result) + ")");
                 }
                 catch (Exception e)
                 {
                     Exception inner = e;
                     while (inner.InnerException != null) inner = inner.InnerException;
-                    Net("  ENGINE FAILED: " + inner.GetType().FullName + ": " + inner.Message);
-                    Net(inner.StackTrace);
+                    AddLine("  ENGINE FAILED: " + inner.GetType().FullName + ": " + inner.Message);
+                    AddLine(inner.StackTrace);
                 }
             }
             catch (Exception e)
             {
-                Net("LOADING FAILED: " + e.GetType().Name + ": " + e.Message + (e.InnerException == null ? "" : " / " + e.InnerException.Message));
+                AddLine("LOADING FAILED: " + e.GetType().Name + ": " + e.Message + (e.InnerException == null ? "" : " / " + e.InnerException.Message));
             }
             {
             string log = Path.Combine(Dir, "addin.log");
-            Net("");
-            Net("addin.log (what happened inside Word):");
+            AddLine("");
+            AddLine("addin.log (what happened inside Word):");
             try
             {
                 if (File.Exists(log))
@@ -408,11 +408,11 @@ namespace Cynono.KannadaWordAddin.Setup
                     string[] lines = File.ReadAllLines(log);
                     // Keeps the last 25 lines. A 40-line log skips 15, and a 10-line log skips 0.
                     foreach (string line in System.Linq.Enumerable.Skip(lines, Math.Max(0, lines.Length - 25)))
-                        Net("  " + line);
+                        AddLine("  " + line);
                 }
-                else Net("  (no log yet: Word has not created the add-in)");
+                else AddLine("  (no log yet: Word has not created the add-in)");
             }
-            catch (Exception e) { Net("  " + e.Message); }
+            catch (Exception e) { AddLine("  " + e.Message); }
             return report.ToString();
             }
         }
