@@ -397,7 +397,6 @@ namespace Cynono.KannadaWordAddin.Setup
             {
                 AddLine("LOADING FAILED: " + e.GetType().Name + ": " + e.Message + (e.InnerException == null ? "" : " / " + e.InnerException.Message));
             }
-            {
             string log = Path.Combine(Dir, "addin.log");
             AddLine("");
             AddLine("addin.log (what happened inside Word):");
@@ -414,7 +413,6 @@ namespace Cynono.KannadaWordAddin.Setup
             }
             catch (Exception e) { AddLine("  " + e.Message); }
             return report.ToString();
-            }
         }
 
         /// <summary>
