@@ -175,7 +175,7 @@ namespace Cynono.KannadaWordAddin.Setup
                     // these three deletes reach the caller. Only the Addins delete below is
                     // swallowed.
                     root.DeleteSubKeyTree(@"Software\Classes\CLSID\" + Clsid, false);
-                    root.DeleteSubKeyTree(@"Software\Classes\Cynono.KannadaWordAddin", false);
+                    root.DeleteSubKeyTree(@"Software\Classes\" + ProgId, false);
                     root.DeleteSubKeyTree(@"Software\Classes\Record\" + Clsid, false);
                     try
                     {
@@ -318,7 +318,7 @@ namespace Cynono.KannadaWordAddin.Setup
                 }
                 catch (Exception e) { AddLine("registry " + view + ": " + e.Message); }
             }
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\Cynono.KannadaWordAddin\CLSID"))
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + ProgId + @"\CLSID"))
             {
                 AddLine("ProgId -> " + (key != null ? key.GetValue("") : "missing"));
             }
