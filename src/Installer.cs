@@ -125,7 +125,7 @@ namespace Cynono.KannadaWordAddin.Setup
                                 object value = key.GetValue(valueName);
                                 // Binary values are read as UTF-16 text so the name can be found
                                 // inside them. Other kinds go through Convert.ToString.
-                                string text = value is byte[] ? System.Text.Encoding.Unicode.GetString((byte[])value) : Convert.ToString(value);
+                                string text = value is byte[] ? Encoding.Unicode.GetString((byte[])value) : Convert.ToString(value);
                                 // Any value whose name or data contains cynono, in any case, is
                                 // deleted.
                                 if ((text ?? "").IndexOf("cynono", StringComparison.OrdinalIgnoreCase) >= 0
@@ -339,7 +339,7 @@ namespace Cynono.KannadaWordAddin.Setup
                     foreach (string valueName in key.GetValueNames())
                     {
                         object value = key.GetValue(valueName);
-                        string text = value is byte[] ? System.Text.Encoding.Unicode.GetString((byte[])value) : Convert.ToString(value);
+                        string text = value is byte[] ? Encoding.Unicode.GetString((byte[])value) : Convert.ToString(value);
                         if (text.IndexOf("cynono", StringComparison.OrdinalIgnoreCase) >= 0 || valueName.IndexOf("cynono", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             AddLine("Word has it in Resiliency\\" + branch + " (" + valueName + ")");
