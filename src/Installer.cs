@@ -508,17 +508,17 @@ namespace Cynono.KannadaWordAddin.Setup
             }
         }
 
-        private static void WriteCom(RegistryKey k, string dll, bool server)
+        private static void WriteCom(RegistryKey key, string dll, bool server)
         {
             if (server)
             {
-                k.SetValue("", "mscoree.dll");
-                k.SetValue("ThreadingModel", "Both");
+                key.SetValue("", "mscoree.dll");
+                key.SetValue("ThreadingModel", "Both");
             }
-            k.SetValue("Class", ClassName);
-            k.SetValue("Assembly", AssemblyName);
-            k.SetValue("RuntimeVersion", "v4.0.30319");
-            k.SetValue("CodeBase", new Uri(dll).AbsoluteUri);
+            key.SetValue("Class", ClassName);
+            key.SetValue("Assembly", AssemblyName);
+            key.SetValue("RuntimeVersion", "v4.0.30319");
+            key.SetValue("CodeBase", new Uri(dll).AbsoluteUri);
         }
 
         /// <summary>
